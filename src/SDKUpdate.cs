@@ -78,7 +78,7 @@ namespace SDK_WorkspaceUpdater
         private bool isProjectDir(String directory)
         {
             // Only the top directory is searched; one .sln file is enough.
-            String[] projectFiles = Directory.GetFiles(directory, "*.sln");
+            String[] projectFiles = Directory.Exists(directory) ? Directory.GetFiles(directory, "*.sln") : new String[0];
             for (int i = 0; i < projectFiles.Length; i++)
             {
                 // first return true;
@@ -102,7 +102,15 @@ namespace SDK_WorkspaceUpdater
                     // the prefix is skipped as well.
                     if (!f.Contains(BACKUPSTRING))
                     {
-                        replace(f);
+                        try
+                        {
+                            replace(f);
+                        }
+                        catch (System.Exception excpt)
+                        {
+                            // A file that cannot be updated does not stop the rest of the folder.
+                            Console.WriteLine(excpt.Message);
+                        }
                     }
                     else
                     {
@@ -126,7 +134,7 @@ namespace SDK_WorkspaceUpdater
             Dictionary<string, string> tmpDict = new Dictionary<string, string>();
 
 
-            StreamReader inputReader = new StreamReader(path);
+            StreamReader inputReader = new StreamReader(path, Encoding.Latin1, true);
 
             // A selection outside 1 to 5 leaves the dictionary empty, and the file is read but not
             // changed.
@@ -194,8 +202,10 @@ namespace SDK_WorkspaceUpdater
                         input = Regex.Replace(input, q.Key, q.Value);
                     }
 
-                    // The file is always rewritten as UTF-8, whatever its original encoding.
-                    StreamWriter outputWriter = new StreamWriter(path, false, Encoding.UTF8);
+                    // The file is written back in the encoding it was read with: a byte order mark is kept,
+                    // and without one Latin1 maps each byte to one character, so in any code page the bytes
+                    // outside the renamed names stay as they were.
+                    StreamWriter outputWriter = new StreamWriter(path, false, inputReader.CurrentEncoding);
                     outputWriter.Write(input);
                     outputWriter.Close();
                     // Stop after the first write so later keys cannot trigger a second backup

@@ -81,13 +81,15 @@ namespace SDK_WorkspaceUpdater.Tests
         [Fact]
         public void MenuOneRenamesCE5InSolutionAndNestedProjectWithBackups()
         {
+            // A project in a Windows code page keeps its bytes apart from the renamed SDK.
+            string ansi = "<?xml version=\"1.0\" encoding=\"Windows-1252\"?>\nK\u00e4se\n";
+            File.WriteAllBytes(vcproj, Encoding.Latin1.GetBytes(ansi + Original));
             Run($"'{workspace}'", '1');
             string updated = Original.Replace("Colibri (", "Lanbemex_CE500 (");
-            foreach (string f in new[] { sln, vcproj })
-            {
-                Assert.Equal(updated, File.ReadAllText(f));
-                Assert.Equal(Original, File.ReadAllText(Backup(f)));
-            }
+            Assert.Equal(updated, File.ReadAllText(sln));
+            Assert.Equal(Original, File.ReadAllText(Backup(sln)));
+            Assert.Equal(Encoding.Latin1.GetBytes(ansi + updated), File.ReadAllBytes(vcproj));
+            Assert.Equal(Encoding.Latin1.GetBytes(ansi + Original), File.ReadAllBytes(Backup(vcproj)));
             Assert.Equal(Original, File.ReadAllText(other));
             Assert.False(File.Exists(Backup(other)));
         }
@@ -110,6 +112,7 @@ namespace SDK_WorkspaceUpdater.Tests
             Assert.Contains("Not a valid project directory", output);
             Assert.Equal(Original, File.ReadAllText(vcproj));
             Assert.False(File.Exists(Backup(vcproj)));
+            Assert.Contains("Not a valid project directory", Run($"'{Path.Combine(workspace, "missing")}'", '1'));
         }
 
         [Fact]

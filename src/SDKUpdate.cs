@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Text;
 
 namespace SDK_WorkspaceUpdater
 {

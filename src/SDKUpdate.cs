@@ -86,9 +86,9 @@ namespace SDK_WorkspaceUpdater
             return false;
         }
 
-        private void updateConfigFiles(String Path)
+        private void updateConfigFiles(String directory)
         {
-            DirSearch(Path);
+            DirSearch(directory);
         }
 
         void DirSearch(string sDir)
@@ -130,7 +130,7 @@ namespace SDK_WorkspaceUpdater
 
         private void replace(string path)
         {
-            Dictionary<string, string> tmpDict = new Dictionary<string, string>();
+            Dictionary<string, string> replacements = new Dictionary<string, string>();
 
 
             StreamReader inputReader = new StreamReader(path, Encoding.Latin1, true);
@@ -142,37 +142,37 @@ namespace SDK_WorkspaceUpdater
                 case CE5:
                     {
                         // The trailing space keeps "Colibri" from matching inside "Colibri600".
-                        tmpDict.Add("Colibri ", "Lanbemex_CE500 ");
+                        replacements.Add("Colibri ", "Lanbemex_CE500 ");
                         break;
                     }
                 case CE6:
                     {
-                        tmpDict.Add("Colibri600", "Lanbemex_CE600");
+                        replacements.Add("Colibri600", "Lanbemex_CE600");
                         break;
                     }
                 case CE7:
                     {
-                        tmpDict.Add("SDK2wince7", "Lanbemex_CE700");
+                        replacements.Add("SDK2wince7", "Lanbemex_CE700");
                         break;
                     }
                 case CE8:
                     {
-                        tmpDict.Add("Lanbemex800", "Lanbemex_CE800");
+                        replacements.Add("Lanbemex800", "Lanbemex_CE800");
                         break;
                     }
                 case ALLVERSIONS:
                     {
-                        tmpDict.Add("Colibri ", "Lanbemex_CE500 ");
-                        tmpDict.Add("Colibri600", "Lanbemex_CE600");
-                        tmpDict.Add("SDK2wince7", "Lanbemex_CE700");
-                        tmpDict.Add("Lanbemex800", "Lanbemex_CE800");
+                        replacements.Add("Colibri ", "Lanbemex_CE500 ");
+                        replacements.Add("Colibri600", "Lanbemex_CE600");
+                        replacements.Add("SDK2wince7", "Lanbemex_CE700");
+                        replacements.Add("Lanbemex800", "Lanbemex_CE800");
                         break;
                     }
             }
 
             string input = inputReader.ReadToEnd();
             inputReader.Close();
-            foreach (KeyValuePair<string, string> p in tmpDict)
+            foreach (KeyValuePair<string, string> p in replacements)
             {
                 if (input.Contains(p.Key))
                 {
@@ -194,7 +194,7 @@ namespace SDK_WorkspaceUpdater
 
                     // Once any key matches, every key is replaced in one pass, so the file is
                     // backed up and written only once.
-                    foreach (KeyValuePair<string, string> q in tmpDict)
+                    foreach (KeyValuePair<string, string> q in replacements)
                     {
                         // Keys are used as regex patterns; the current keys contain no regex
                         // metacharacters.
